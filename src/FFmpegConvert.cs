@@ -403,7 +403,7 @@ namespace PELVIVIO.VideoControl
                 }
                 // Only an input is given, so the tool prints the stream description to stderr and
                 // exits with an error; that description is what gets collected.
-                var arg = "-i \"" + SourceFile;
+                var arg = "-i \"" + SourceFile + "\"";
                 p = new Process();
                 p.StartInfo.FileName = this.ConvertTool;
                 p.StartInfo.Arguments = arg;
@@ -453,7 +453,7 @@ namespace PELVIVIO.VideoControl
                 {
                     throw new Exception("视频文件不存在");
                 }
-                var arg = "-i \"" + SourceFile;
+                var arg = "-i \"" + SourceFile + "\"";
                 p = new Process();
                 p.StartInfo.FileName = this.ConvertTool;
                 p.StartInfo.Arguments = arg;
