@@ -61,10 +61,20 @@ namespace PELVIVIO.VideoControl.Tests
             return new FFmpegConvert { SourceFile = file }.GetInfo(true);
         }
 
+        private static string DescriptionOf(string file)
+        {
+            string description = null;
+            var convert = new FFmpegConvert { SourceFile = file };
+            convert.VideoInfoComplete += text => description = text;
+            convert.GetInfo();
+            return description;
+        }
+
         private static bool MoovBeforeMdat(string file)
         {
             string atoms = Encoding.ASCII.GetString(File.ReadAllBytes(file));
-            return atoms.IndexOf("moov") >= 0 && atoms.IndexOf("moov") < atoms.IndexOf("mdat");
+            int moov = atoms.IndexOf("moov");
+            return moov >= 0 && moov < atoms.IndexOf("mdat");
         }
 
         /// <summary>
@@ -91,10 +101,7 @@ namespace PELVIVIO.VideoControl.Tests
         [Fact]
         public void GetInfo_RaisesTheStreamDescription()
         {
-            string description = null;
-            var convert = new FFmpegConvert { SourceFile = samples.Short };
-            convert.VideoInfoComplete += text => description = text;
-            convert.GetInfo();
+            string description = DescriptionOf(samples.Short);
             Assert.Contains("Duration: 00:00:03", description);
             Assert.Contains("Video: mpeg4", description);
             Assert.Contains("Audio: mp3", description);
@@ -182,10 +189,7 @@ namespace PELVIVIO.VideoControl.Tests
         {
             var convert = new FFmpegConvert { SourceFile = samples.Short, TargetFile = Target("thumb.jpg"), Second = 1, Width = 64, Height = 48 };
             convert.GetImage();
-            string description = null;
-            var probe = new FFmpegConvert { SourceFile = convert.TargetFile };
-            probe.VideoInfoComplete += text => description = text;
-            probe.GetInfo();
+            string description = DescriptionOf(convert.TargetFile);
             Assert.Contains("Video: mjpeg", description);
             Assert.Contains(", 64x48", description);
         }
