@@ -79,7 +79,8 @@ namespace PELVIVIO.VideoControl.Tests
 
         /// <summary>
         /// Converts the long sample (about ten seconds at this preset), calls onProgress once at the first
-        /// progress line, and checks that the child was stopped there: Convert returns within three seconds.
+        /// progress line, and checks that the child was stopped there: Convert returns within three seconds
+        /// and no tool process is left running.
         /// </summary>
         private FFmpegConvert ConvertLong(string target, Action<FFmpegConvert> onProgress)
         {
@@ -95,6 +96,7 @@ namespace PELVIVIO.VideoControl.Tests
             };
             convert.Convert();
             Assert.InRange(sinceProgress.ElapsedMilliseconds, 0, 3000);
+            Assert.False(convert.CheckedFFMPEG());
             return convert;
         }
 
@@ -199,7 +201,6 @@ namespace PELVIVIO.VideoControl.Tests
         {
             var convert = ConvertLong("cancel.mp4", c => c.IsCancel = true);
             Assert.False(File.Exists(convert.TargetFile));
-            Assert.False(convert.CheckedFFMPEG());
         }
 
         [Fact]
@@ -211,27 +212,24 @@ namespace PELVIVIO.VideoControl.Tests
 
             var convert = ConvertLong("killed.mp4", c => c.KillProcess());
             Assert.False(File.Exists(convert.TargetFile));
-            Assert.False(convert.CheckedFFMPEG());
         }
 
         [Fact]
         public void KillProcessAll_StopsEveryToolProcess()
         {
-            var convert = ConvertLong("all.mp4", c => new FFmpegConvert().KillProcessAll());
-            Assert.False(convert.CheckedFFMPEG());
+            ConvertLong("all.mp4", c => new FFmpegConvert().KillProcessAll());
         }
 
         [Fact]
         public void CheckedFFMPEG_TrueOnlyWhileAToolRuns()
         {
             bool running = false;
-            var convert = ConvertLong("checked.mp4", c =>
+            ConvertLong("checked.mp4", c =>
             {
                 running = c.CheckedFFMPEG();
                 c.IsCancel = true;
             });
             Assert.True(running);
-            Assert.False(convert.CheckedFFMPEG());
         }
     }
 
