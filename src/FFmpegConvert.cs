@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace PELVIVIO.VideoControl
@@ -177,14 +178,15 @@ namespace PELVIVIO.VideoControl
                 p.StartInfo.CreateNoWindow = true;
                 p.ErrorDataReceived += new DataReceivedEventHandler(Output);
                 p.Start();
-                // PID is recorded so Output and KillProcess can find this child by id after p
-                // itself has been closed.
+                // PID is recorded so Output and KillProcess can find this child by id while it
+                // runs; it is cleared once the child has exited.
                 PID = p.Id;
                 // Reading must begin after Start; stderr is where the converter writes its
                 // progress, and it is drained asynchronously so the child never blocks on a full
                 // pipe.
                 p.BeginErrorReadLine();
                 p.WaitForExit();
+                PID = 0;
                 p.Close();
                 p.Dispose();
                 if (Log != null)
@@ -198,6 +200,7 @@ namespace PELVIVIO.VideoControl
             }
             catch (Exception er)
             {
+                throw er;
             }
         }
         /// <summary>
@@ -225,6 +228,7 @@ namespace PELVIVIO.VideoControl
                 PID = p.Id;
                 p.BeginErrorReadLine();
                 p.WaitForExit();
+                PID = 0;
                 p.Close();
                 p.Dispose();
                 if (Log != null)
@@ -241,9 +245,9 @@ namespace PELVIVIO.VideoControl
                     throw new Exception("要进行QT_Faststart的文件不存在：" + SourceFile);
                 }
                 QT_Faststart();
-                // Deletes the intermediate file; if the names were equal this removes the only
-                // output.
-                File.Delete(SourceFile);
+                // Deletes the intermediate file, unless the names are equal and it is the only output.
+                if (SourceFile != TargetFile)
+                    File.Delete(SourceFile);
             }
             catch (Exception er)
             {
@@ -289,6 +293,7 @@ namespace PELVIVIO.VideoControl
                 }
                 catch (Exception er)
                 {
+                    return;
                 }
             }
 
@@ -318,7 +323,7 @@ namespace PELVIVIO.VideoControl
         /// </summary>
         public void KillProcess()
         {
-            // Zero means no conversion has started on this instance; GetInfo, GetImage and
+            // Zero means no conversion is running on this instance; GetInfo, GetImage and
             // QT_Faststart never set PID.
             if (PID == 0)
                 return;
@@ -388,10 +393,11 @@ namespace PELVIVIO.VideoControl
         /// <returns></returns>
         public void GetInfo()
         {
+            var log = Log;
             try
             {
-                // Clears all Log subscribers permanently so probe output does not reach the
-                // progress log; subscribers must reattach before converting.
+                // Clears the Log subscribers while probing so probe output does not reach the
+                // progress log; they are restored afterwards.
                 Log = null;
                 if (string.IsNullOrEmpty(SourceFile))
                 {
@@ -435,6 +441,10 @@ namespace PELVIVIO.VideoControl
             {
                 throw er;
             }
+            finally
+            {
+                Log = log;
+            }
         }
         /// <summary>
         /// 获取信息
@@ -442,6 +452,7 @@ namespace PELVIVIO.VideoControl
         /// <returns></returns>
         public VideoInfo GetInfo(bool temp)
         {
+            var log = Log;
             try
             {
                 Log = null;
@@ -479,6 +490,10 @@ namespace PELVIVIO.VideoControl
             {
                 throw er;
             }
+            finally
+            {
+                Log = log;
+            }
         }
         /// <summary>
         /// 获取一帧图片
@@ -497,10 +512,10 @@ namespace PELVIVIO.VideoControl
             try
             {
                 string arg;
-                // -ss seeks to Second and -t limits the output to that same length; image2 writes
-                // the frame to TargetFile, which -y overwrites.
-                arg = "-i \"" + this.SourceFile + "\" -y -f image2 -ss " + Second.ToString() + " -t " + Second.ToString() + " -s " + Width.ToString() + "x" + Height.ToString() + " \"" + this.TargetFile + "\"";
-                // A local process is used, so p and PID still point at any earlier conversion.
+                // -ss seeks to Second and -vframes 1 takes one frame there; image2 writes the frame
+                // to TargetFile, which -y overwrites.
+                arg = "-i \"" + this.SourceFile + "\" -y -f image2 -ss " + Second.ToString(CultureInfo.InvariantCulture) + " -vframes 1 -s " + Width.ToString() + "x" + Height.ToString() + " \"" + this.TargetFile + "\"";
+                // A local process is used, so p still points at any earlier conversion.
                 Process p = new Process();
                 p.StartInfo.FileName = this.ConvertTool;
                 p.StartInfo.Arguments = arg;

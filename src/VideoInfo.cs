@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace PELVIVIO.VideoControl
@@ -99,9 +100,7 @@ namespace PELVIVIO.VideoControl
             if (duration != null)
             {
                 string[] durationlist = duration.Split(':');
-                // Convert.ToSingle uses the current culture, so a comma-decimal culture misreads
-                // the fractional seconds.
-                sec = Convert.ToSingle(durationlist[0]) * 3600 + Convert.ToSingle(durationlist[1]) * 60 + Convert.ToSingle(durationlist[2]);
+                sec = Convert.ToSingle(durationlist[0], CultureInfo.InvariantCulture) * 3600 + Convert.ToSingle(durationlist[1], CultureInfo.InvariantCulture) * 60 + Convert.ToSingle(durationlist[2], CultureInfo.InvariantCulture);
             }
             return sec;
         }
@@ -121,9 +120,10 @@ namespace PELVIVIO.VideoControl
             // Only the first match of each pattern is used, so with several streams the first
             // video and audio streams win.
             string pattern = @"Duration: (.*?), start: (.*?), bitrate: (\d*) kb\/s";
+            // Group 2, the pixel format, may hold commas inside parentheses, e.g. "yuvj420p(pc, bt470bg)".
             // Group 3 is the resolution field; text such as a sample aspect ratio can follow the
             // WxH numbers and is cut off below.
-            string pattern1 = @"Video: (.*?), (.*?), (.*?), (.*?), (.*?),[,\s]";
+            string pattern1 = @"Video: (.*?), ((?:[^,(]|\([^)]*\))*), (.*?), (.*?), (.*?),[,\s]";
             string pattern2 = @"Audio: ([^,]*), (\d*) Hz";
             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
             MatchCollection m = regex.Matches(input);
@@ -134,7 +134,7 @@ namespace PELVIVIO.VideoControl
                 string start = mc.Groups[2].Value;
                 string allbitrate = mc.Groups[3].Value;
                 videoInfo.Duration = FormatDuration(duration);
-                videoInfo.Start = Convert.ToSingle(start);
+                videoInfo.Start = Convert.ToSingle(start, CultureInfo.InvariantCulture);
                 videoInfo.BitrateAll = allbitrate;
             }
             #endregion

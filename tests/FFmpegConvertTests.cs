@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Globalization;
+using System.Threading;
 using PELVIVIO.VideoControl;
 using Xunit;
 
@@ -77,6 +79,21 @@ namespace PELVIVIO.VideoControl.Tests
             return moov >= 0 && moov < atoms.IndexOf("mdat");
         }
 
+        /// <summary>Runs action under a culture whose decimal separator is a comma.</summary>
+        internal static void InCommaCulture(Action action)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         /// <summary>
         /// Converts the long sample (about ten seconds at this preset), calls onProgress once at the first
         /// progress line, and checks that the child was stopped there: Convert returns within three seconds
@@ -141,6 +158,7 @@ namespace PELVIVIO.VideoControl.Tests
             var convert = new FFmpegConvert { SourceFile = samples.Short, TargetFile = Target("convert" + fps + ".mp4"), FPS = fps, Width = 160, Height = 120 };
             convert.Log += lines.Add;
             convert.ConvertComplete += c => completed = c == convert;
+            convert.GetInfo();
             convert.Convert();
             VideoInfo info = InfoOf(convert.TargetFile);
             Assert.StartsWith("h264", info.VCodec);
@@ -150,6 +168,14 @@ namespace PELVIVIO.VideoControl.Tests
             Assert.Contains(lines, line => line.StartsWith("frame="));
             Assert.Equal("", lines[lines.Count - 1]);
             Assert.True(completed);
+        }
+
+        [Fact]
+        public void Convert_PassesOnAnError()
+        {
+            var convert = new FFmpegConvert { SourceFile = samples.Short, TargetFile = Target("error.mp4"), Width = 32, Height = 24 };
+            convert.ConvertComplete += c => { throw new InvalidOperationException("handler"); };
+            Assert.Equal("handler", Assert.Throws<InvalidOperationException>(() => convert.Convert()).Message);
         }
 
         [Fact]
@@ -172,6 +198,10 @@ namespace PELVIVIO.VideoControl.Tests
             Assert.Equal(Target("stream.mp4"), convert.TargetFile);
             Assert.True(MoovBeforeMdat(Target("stream.mp4")));
             Assert.False(File.Exists(Target("streamNOTTQ.mp4")));
+
+            convert = new FFmpegConvert { SourceFile = samples.Short, TargetFile = Target("unmarked.mp4"), FPS = 25, Width = 320, Height = 240 };
+            convert.Convert(true);
+            Assert.True(File.Exists(Target("unmarked.mp4")));
         }
 
         [Fact]
@@ -194,6 +224,13 @@ namespace PELVIVIO.VideoControl.Tests
             string description = DescriptionOf(convert.TargetFile);
             Assert.Contains("Video: mjpeg", description);
             Assert.Contains(", 64x48", description);
+
+            var first = new FFmpegConvert { SourceFile = samples.Short, TargetFile = Target("first.jpg"), Width = 64, Height = 48 };
+            first.GetImage();
+            Assert.True(File.Exists(first.TargetFile));
+            var half = new FFmpegConvert { SourceFile = samples.Short, TargetFile = Target("half.jpg"), Second = 0.5, Width = 64, Height = 48 };
+            FFmpegConvertTests.InCommaCulture(half.GetImage);
+            Assert.True(File.Exists(half.TargetFile));
         }
 
         [Fact]
@@ -257,6 +294,20 @@ namespace PELVIVIO.VideoControl.Tests
             Assert.Equal("aac (LC) (mp4a / 0x6134706D)", info.Acodec);
             Assert.Equal("44100", info.Asamplerate);
             Assert.Equal(3600f + 120f + 5.25f, VideoInfo.FormatDuration("01:02:05.25"));
+        }
+
+        [Fact]
+        public void Transform_ReadsCommaPixelFormat_AndDecimalsUnderACommaCulture()
+        {
+            string description = Description.Replace("start: 0.000000", "start: 1.500000").Replace("yuv420p(progressive)", "yuvj420p(pc, bt470bg/unknown/unknown)");
+            VideoInfo info = null;
+            FFmpegConvertTests.InCommaCulture(() => info = VideoInfo.Transform(description));
+            Assert.Equal(90.5f, info.Duration);
+            Assert.Equal(1.5f, info.Start);
+            Assert.Equal("yuvj420p(pc, bt470bg/unknown/unknown)", info.VFormat);
+            Assert.Equal(1280, info.Width);
+            Assert.Equal(720, info.Height);
+            Assert.Equal("332 kb/s", info.Bitrate);
         }
 
         [Fact]
