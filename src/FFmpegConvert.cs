@@ -269,12 +269,11 @@ namespace PELVIVIO.VideoControl
                 {
                     // The process is found by id among all running processes rather than through
                     // p, since p may already be disposed.
-                    System.Diagnostics.Process[] PF = Process.GetProcesses();
-                    for (int i = 0; i < PF.Length; i++)
+                    System.Diagnostics.Process[] processes = Process.GetProcesses();
+                    for (int i = 0; i < processes.Length; i++)
                     {
-                        System.Diagnostics.Process process = PF[i];
-                        int idss = process.Id;
-                        if (this.PID == idss)
+                        System.Diagnostics.Process process = processes[i];
+                        if (this.PID == process.Id)
                         {
                             process.Kill();
                             if (Log != null)
@@ -327,12 +326,11 @@ namespace PELVIVIO.VideoControl
             // QT_Faststart never set PID.
             if (PID == 0)
                 return;
-            System.Diagnostics.Process[] PF = Process.GetProcesses();
-            for (int i = 0; i < PF.Length; i++)
+            System.Diagnostics.Process[] processes = Process.GetProcesses();
+            for (int i = 0; i < processes.Length; i++)
             {
-                System.Diagnostics.Process process = PF[i];
-                int idss = process.Id;
-                if (this.PID == idss)
+                System.Diagnostics.Process process = processes[i];
+                if (this.PID == process.Id)
                 {
                     process.Kill();
                     if (System.IO.File.Exists(this.TargetFile))
@@ -355,10 +353,10 @@ namespace PELVIVIO.VideoControl
         /// </summary>
         public void KillProcessAll()
         {
-            System.Diagnostics.Process[] PF = Process.GetProcesses();
-            for (int i = 0; i < PF.Length; i++)
+            System.Diagnostics.Process[] processes = Process.GetProcesses();
+            for (int i = 0; i < processes.Length; i++)
             {
-                System.Diagnostics.Process process = PF[i];
+                System.Diagnostics.Process process = processes[i];
                 // ProcessName normally omits the extension, so these comparisons depend on how the
                 // system reports names for these files.
                 if (process.ProcessName.ToUpper() == "PELVIVIO.VIDEO.DLL" || process.ProcessName.ToUpper() == "PELVIVIO.FASTSTART.DLL")
@@ -375,10 +373,10 @@ namespace PELVIVIO.VideoControl
         {
             // Reports whether any converter or faststart process is currently running, not whether
             // the tool works.
-            System.Diagnostics.Process[] PF = Process.GetProcesses();
-            for (int i = 0; i < PF.Length; i++)
+            System.Diagnostics.Process[] processes = Process.GetProcesses();
+            for (int i = 0; i < processes.Length; i++)
             {
-                System.Diagnostics.Process process = PF[i];
+                System.Diagnostics.Process process = processes[i];
                 if (process.ProcessName.ToUpper() == "PELVIVIO.VIDEO.DLL" || process.ProcessName.ToUpper() == "PELVIVIO.FASTSTART.DLL")
                 {
                     return true;
