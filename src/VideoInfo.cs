@@ -146,18 +146,18 @@ namespace PELVIVIO.VideoControl
                 Match mc1 = m1[0];
                 string videoCodec = mc1.Groups[1].Value;
                 string videoFormat = mc1.Groups[2].Value;
-                string videoSamplerate = mc1.Groups[3].Value;
+                string resolution = mc1.Groups[3].Value;
                 // A resolution without an x throws an index error here instead of the format
                 // exception below.
-                string[] vsR = videoSamplerate.Split('x');
+                string[] resolutionParts = resolution.Split('x');
                 // Keeps only the digits before the first space, e.g. "1280x720 [SAR 1:1 DAR 16:9]"
                 // yields height 720.
-                if (vsR[1].IndexOf(" ") != -1)
+                if (resolutionParts[1].IndexOf(" ") != -1)
                 {
-                    vsR[1] = vsR[1].Substring(0, vsR[1].IndexOf(" "));
+                    resolutionParts[1] = resolutionParts[1].Substring(0, resolutionParts[1].IndexOf(" "));
                 }
-                string width = vsR[0];
-                string height = vsR[1];
+                string width = resolutionParts[0];
+                string height = resolutionParts[1];
                 string bitrate = mc1.Groups[4].Value;
                 string fps = mc1.Groups[5].Value;
                 videoInfo.VCodec = videoCodec;
